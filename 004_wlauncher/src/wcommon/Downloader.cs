@@ -1,0 +1,153 @@
+using System;
+using System.ComponentModel;
+using System.IO;
+using System.IO.Compression;
+using System.Net;
+using System.Threading.Tasks;
+
+namespace wcommon
+{
+    public class Downloader
+    {
+        public static void ExtractZip(string zipPath, string extractPath)
+        {
+            string basePath = Path.GetFullPath(string.IsNullOrEmpty(extractPath) ? "." : extractPath);
+            if (!basePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
+            {
+                basePath += Path.DirectorySeparatorChar;
+            }
+
+            using (ZipArchive archive = System.IO.Compression.ZipFile.Open(zipPath, ZipArchiveMode.Read))
+            {
+                foreach (var entry in archive.Entries)
+                {
+                    var entryOutputPath = Path.GetFullPath(Path.Combine(extractPath, entry.FullName));
+                    if (!entryOutputPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase))
+                    {
+                        throw new IOException("Zip entry '" + entry.FullName + "' is outside of the target folder " + extractPath);
+                    }
+
+                    WCommon.EnsureParentFolderExist(entryOutputPath);
+
+                    entry.ExtractToFile(entryOutputPath, true);
+                }
+            }
+        }
+        public static string GetParentFolder(string folderPath)
+        {
+            return folderPath.Substring(0, folderPath.LastIndexOf('\\'));
+        }
+
+        public static async Task DownloadFile(string sourceFileUrl, string targetFilePath,
+             Action<int> progressUpdate)
+        {
+            WCommon.EnsureParentFolderExist(targetFilePath);
+            string tempFile = targetFilePath + "." + new Random().Next(int.MaxValue) + ".downloading";
+            if (File.Exists(tempFile))
+            {
+                File.Delete(tempFile);
+            }
+
+            using (WebClient downloader = new WebClient())
+            {
+                if (progressUpdate != null)
+                {
+                    progressUpdate.Invoke(0);
+                }
+
+                downloader.DownloadProgressChanged += new DownloadProgressChangedEventHandler((sender, e) =>
+                {
+                    if (progressUpdate != null)
+                    {
+                        progressUpdate.Invoke(e.ProgressPercentage);
+                    }
+                });
+
+                Uri downloadFileUri = new Uri(sourceFileUrl);
+                await downloader.DownloadFileTaskAsync(downloadFileUri, tempFile);
+            }
+
+            if (File.Exists(targetFilePath))
+            {
+                File.Delete(targetFilePath);
+            }
+            File.Move(tempFile, targetFilePath);
+        }
+
+        public static void DownloadFile2(string sourceFileUrl, string targetFilePath,
+             WCommon.StringRerport getFileCompleted,
+             WCommon.IntegerReport progressUpdate,
+             WCommon.StringRerport errorReport)
+        {
+            string tempFile = targetFilePath + "." + new Random().Next(int.MaxValue) + ".downloading";
+            if (File.Exists(tempFile))
+            {
+                File.Delete(tempFile);
+            }
+
+            WebClient downloader = new WebClient();
+            Uri downloadFileUri = new Uri(sourceFileUrl);
+
+            if (progressUpdate != null)
+            {
+                progressUpdate.Invoke(0);
+            }
+
+            downloader.DownloadProgressChanged += new DownloadProgressChangedEventHandler((sender, e) =>
+            {
+                if (progressUpdate != null)
+                {
+                    progressUpdate.Invoke(e.ProgressPercentage);
+                }
+            });
+
+            downloader.DownloadFileCompleted += new AsyncCompletedEventHandler((sender, e) =>
+            {
+                object[] array = (object[])e.UserState;
+
+                if (e.Cancelled)
+                {
+                    getFileCompleted.Invoke(null);
+                    return;
+                }
+
+                if (e.Error != null)
+                {
+                    // an error has occurred
+                    if (errorReport != null)
+                    {
+                        errorReport.Invoke(e.Error.Message.ToString() + " while downloading " + sourceFileUrl);
+                    }
+                    getFileCompleted.Invoke(null);
+                    return;
+                }
+                else
+                {
+                    // success, let move downloaded file to target
+                    if (File.Exists(targetFilePath))
+                    {
+                        File.Delete(targetFilePath);
+                    }
+                    File.Move(tempFile, targetFilePath);
+                    getFileCompleted.Invoke(targetFilePath);
+                }
+            });
+
+            downloader.DownloadFileAsync(downloadFileUri, tempFile, new object[] { "not used" });
+        }
+
+
+        public static string ExtractProcessName(string filePath)
+        {
+            int index = filePath.LastIndexOf(@"\");
+            if (index <= 0)
+            {
+                return null;
+            }
+            filePath = filePath.Substring(index + 1);
+            index = filePath.LastIndexOf(@".");
+            filePath = filePath.Substring(0, index);
+            return filePath;
+        }
+    }
+}
