@@ -45,7 +45,7 @@ namespace wcommon
 
         public static string GetParentFolder(string folderPath)
         {
-            return folderPath.Substring(0, folderPath.LastIndexOf('\\'));
+            return folderPath.Substring(0, folderPath.LastIndexOf(Path.DirectorySeparatorChar));
         }
 
         public static string GetAppFolder()
@@ -54,6 +54,10 @@ namespace wcommon
             if (codeBase.StartsWith(@"file:\"))
             {
                 codeBase = codeBase.Substring(@"file:\".Length);
+            }
+            else if (codeBase.StartsWith("file:"))
+            {
+                codeBase = codeBase.Substring("file:".Length);
             }
             return codeBase;
 
