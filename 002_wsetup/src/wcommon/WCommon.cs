@@ -10,7 +10,7 @@ namespace wcommon
 {
     public partial class WCommon
     {
-        public static readonly string APP_REMOTEFOLDE_URL = "https://storage.googleapis.com/downloads.torvibex.example/torvibex-win";
+        public static readonly string APP_REMOTEFOLDE_URL = ConfigurationManager.AppSettings["RemoteFolderUrl"] ?? "https://storage.googleapis.com/downloads.torvibex.example/torvibex-win";
         public static readonly string APPS_PACKAGENAME = "apps";
         public static readonly string INSTALLERSCRIPTS_PACKAGENAME = "installer-scripts";
 
