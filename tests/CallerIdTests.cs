@@ -21,6 +21,7 @@ namespace Tests
         public readonly CallerManager Callers;
         public readonly WsInterface Service;
         public int Shutdowns;
+        public static WebHeaderCollection LastHeaders;
 
         public CallerService()
         {
@@ -49,6 +50,7 @@ namespace Tests
             using (var response = (HttpWebResponse)request.GetResponse())
             using (var reader = new StreamReader(response.GetResponseStream()))
             {
+                LastHeaders = response.Headers;
                 return reader.ReadToEnd();
             }
         }
@@ -85,6 +87,8 @@ namespace Tests
 
                 List<CallInfo> got = Infos(CallerService.Send("GET", "/recent-callers"));
                 Assert.Equal(50, got.Count);
+                Assert.Equal("*", CallerService.LastHeaders["Access-Control-Allow-Origin"]);
+                Assert.Equal("application/json", CallerService.LastHeaders["Content-Type"]);
                 Assert.Equal("Caller 3", got[0].Name);
                 Assert.Equal("555-52", got[49].Phone);
                 Assert.Equal(50, Infos(CallerService.Send("POST", "/recent-callers", "{\"Number\":3}")).Count);
@@ -111,6 +115,8 @@ namespace Tests
                 Assert.Equal("First", JsonSerializer.Deserialize<CallInfo>(
                     CallerService.Send("POST", "/wait-for-caller", "{\"Id\":1}")).Name);
 
+                Assert.Equal("*", CallerService.LastHeaders["Access-Control-Allow-Origin"]);
+
                 Task<string> waiting = Task.Run(() => CallerService.Send("POST", "/wait-for-caller", JsonSerializer.Serialize(first)));
                 Thread.Sleep(1000);
                 Assert.False(waiting.IsCompleted);
@@ -131,6 +137,7 @@ namespace Tests
                 Assert.Equal("Hello GET:/shutdown", CallerService.Send("GET", "/shutdown"));
                 Assert.Equal(1, service.Shutdowns);
                 Assert.Equal("Hello POST:/other", CallerService.Send("POST", "/other", "x"));
+                Assert.Null(CallerService.LastHeaders["Access-Control-Allow-Origin"]);
                 Assert.Equal(1, service.Shutdowns);
             }
         }
