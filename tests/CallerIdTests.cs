@@ -150,8 +150,7 @@ namespace Tests
         {
             string home = Programs.NewFolder();
             var environment = new Dictionary<string, string> { { "HOME", home } };
-            string launcher = Path.Combine(Programs.Root, "build", "CallerId", "CallerId");
-            string exe = launcher + ".exe";
+            string exe = Programs.Exe("CallerId", "CallerId");
             using (var first = Programs.Start(exe, "", environment))
             {
                 Programs.WaitFor(() => Answers());
