@@ -11,7 +11,7 @@ namespace wcommon
     {
         /// <summary>
         /// Extracts every entry under extractPath, or under the current directory when that is null
-        /// or empty, overwriting existing files.
+        /// or empty, overwriting existing files; a folder entry becomes a folder.
         /// </summary>
         public static void ExtractZip(string zipPath, string extractPath)
         {
@@ -35,6 +35,12 @@ namespace wcommon
                         throw new IOException("Zip entry " + entry.FullName + " is outside the target folder.");
                     }
 
+                    if (entry.Name.Length == 0)
+                    {
+                        Directory.CreateDirectory(destinationPath);
+                        continue;
+                    }
+
                     WCommon.EnsureParentFolderExist(destinationPath);
                     entry.ExtractToFile(destinationPath, true);
                 }
@@ -53,7 +59,8 @@ namespace wcommon
 
         /// <summary>
         /// Downloads to a randomly suffixed temp file next to the target and then swaps it in, so
-        /// the target is never half written. The progress callback gets 0 first, then percentages.
+        /// the target is never half written; a failed download deletes the temp file. The progress
+        /// callback gets 0 first, then percentages.
         /// </summary>
         public static async Task DownloadFile(string sourceFileUrl, string targetFilePath, Action<int> progressUpdate)
         {
@@ -82,7 +89,18 @@ namespace wcommon
 
                     });
                 Uri sourceUri = new Uri(sourceFileUrl);
-                await downloader.DownloadFileTaskAsync(sourceUri, tempFile);
+                try
+                {
+                    await downloader.DownloadFileTaskAsync(sourceUri, tempFile);
+                }
+                catch (Exception)
+                {
+                    if (File.Exists(tempFile))
+                    {
+                        File.Delete(tempFile);
+                    }
+                    throw;
+                }
             }
 
 
@@ -98,8 +116,9 @@ namespace wcommon
 
         /// <summary>
         /// Returns at once. getFileCompleted gets the final path on success and null on cancel or
-        /// error, and it is called without a null check. Unlike DownloadFile, this does not create
-        /// the target folder.
+        /// error (a failed swap into the target included), and it is called without a null check.
+        /// A cancelled or failed download deletes the temp file. Unlike DownloadFile, this does not
+        /// create the target folder.
         /// </summary>
         public static void DownloadFile2(string sourceFileUrl, string targetFilePath, WCommon.StringRerport getFileCompleted,
             WCommon.IntegerReport progressUpdate, WCommon.StringRerport errorReport)
@@ -130,7 +149,15 @@ namespace wcommon
             downloader.DownloadFileCompleted += new AsyncCompletedEventHandler(
                 (sender, e) =>
                 {
+                    downloader.Dispose();
                     object[] t = (object[])e.UserState;
+                    if (e.Cancelled || e.Error != null)
+                    {
+                        if (File.Exists(tempFile))
+                        {
+                            File.Delete(tempFile);
+                        }
+                    }
                     if (e.Cancelled)
                     {
                         getFileCompleted(null);
@@ -146,12 +173,24 @@ namespace wcommon
                         return;
                     }
 
-                    if (File.Exists(targetFilePath))
+                    try
                     {
-                        File.Delete(targetFilePath);
-                    }
+                        if (File.Exists(targetFilePath))
+                        {
+                            File.Delete(targetFilePath);
+                        }
 
-                    File.Move(tempFile, targetFilePath);
+                        File.Move(tempFile, targetFilePath);
+                    }
+                    catch (Exception ex)
+                    {
+                        if (errorReport != null)
+                        {
+                            errorReport(ex.Message + " while downloading " + sourceFileUrl);
+                        }
+                        getFileCompleted(null);
+                        return;
+                    }
                     getFileCompleted(targetFilePath);
                     return;
 
@@ -164,8 +203,8 @@ namespace wcommon
         }
 
         /// <summary>
-        /// "C:\a\wlauncher.exe" gives "wlauncher". It returns null when there is no backslash or
-        /// only one at index 0, and throws when the file name has no dot.
+        /// "C:\a\wlauncher.exe" gives "wlauncher", and "C:\a\wlauncher" gives "wlauncher". It
+        /// returns null when there is no backslash or only one at index 0.
         /// </summary>
         public static string ExtractProcessName(string filePath)
         {
@@ -176,7 +215,10 @@ namespace wcommon
             }
             filePath = filePath.Substring(n + 1);
             n = filePath.LastIndexOf(".");
-            filePath = filePath.Substring(0, n);
+            if (n >= 0)
+            {
+                filePath = filePath.Substring(0, n);
+            }
             return filePath;
         }
     }

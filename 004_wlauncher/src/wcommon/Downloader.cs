@@ -21,10 +21,17 @@ namespace wcommon
             {
                 foreach (var entry in archive.Entries)
                 {
-                    var entryOutputPath = Path.GetFullPath(Path.Combine(extractPath, entry.FullName));
+                    var entryOutputPath = Path.GetFullPath(Path.Combine(basePath, entry.FullName));
                     if (!entryOutputPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase))
                     {
                         throw new IOException("Zip entry '" + entry.FullName + "' is outside of the target folder " + extractPath);
+                    }
+
+                    // A folder entry becomes a folder.
+                    if (entry.Name.Length == 0)
+                    {
+                        Directory.CreateDirectory(entryOutputPath);
+                        continue;
                     }
 
                     WCommon.EnsureParentFolderExist(entryOutputPath);
@@ -64,7 +71,19 @@ namespace wcommon
                 });
 
                 Uri downloadFileUri = new Uri(sourceFileUrl);
-                await downloader.DownloadFileTaskAsync(downloadFileUri, tempFile);
+                try
+                {
+                    await downloader.DownloadFileTaskAsync(downloadFileUri, tempFile);
+                }
+                catch (Exception)
+                {
+                    // a failed download leaves no temp file behind
+                    if (File.Exists(tempFile))
+                    {
+                        File.Delete(tempFile);
+                    }
+                    throw;
+                }
             }
 
             if (File.Exists(targetFilePath))
@@ -103,7 +122,17 @@ namespace wcommon
 
             downloader.DownloadFileCompleted += new AsyncCompletedEventHandler((sender, e) =>
             {
+                downloader.Dispose();
                 object[] array = (object[])e.UserState;
+
+                if (e.Cancelled || e.Error != null)
+                {
+                    // a cancelled or failed download leaves no temp file behind
+                    if (File.Exists(tempFile))
+                    {
+                        File.Delete(tempFile);
+                    }
+                }
 
                 if (e.Cancelled)
                 {
@@ -124,11 +153,23 @@ namespace wcommon
                 else
                 {
                     // success, let move downloaded file to target
-                    if (File.Exists(targetFilePath))
+                    try
                     {
-                        File.Delete(targetFilePath);
+                        if (File.Exists(targetFilePath))
+                        {
+                            File.Delete(targetFilePath);
+                        }
+                        File.Move(tempFile, targetFilePath);
                     }
-                    File.Move(tempFile, targetFilePath);
+                    catch (Exception ex)
+                    {
+                        if (errorReport != null)
+                        {
+                            errorReport.Invoke(ex.Message + " while downloading " + sourceFileUrl);
+                        }
+                        getFileCompleted.Invoke(null);
+                        return;
+                    }
                     getFileCompleted.Invoke(targetFilePath);
                 }
             });
@@ -146,7 +187,10 @@ namespace wcommon
             }
             filePath = filePath.Substring(index + 1);
             index = filePath.LastIndexOf(@".");
-            filePath = filePath.Substring(0, index);
+            if (index >= 0)
+            {
+                filePath = filePath.Substring(0, index);
+            }
             return filePath;
         }
     }
