@@ -65,8 +65,9 @@ namespace wcommon
 
         /// <summary>
         /// Returns true when already running as administrator. Otherwise it starts an elevated copy
-        /// with the same arguments, each quoted, and returns false so the caller stops. It also
-        /// returns false when elevation is refused.
+        /// with the same arguments, each quoted (trailing backslashes doubled so that they do not
+        /// escape the closing quote), and returns false so the caller stops. It also returns false
+        /// when elevation is refused.
         /// </summary>
         public static bool AutoElevate()
         {
@@ -77,7 +78,8 @@ namespace wcommon
                 string cmdParm = "";
                 for(int i=1; i < cmdParms.Length; i++)
                 {
-                    cmdParm += "\"" + cmdParms[i] + "\" ";
+                    string backslashes = new string('\\', cmdParms[i].Length - cmdParms[i].TrimEnd('\\').Length);
+                    cmdParm += "\"" + cmdParms[i] + backslashes + "\" ";
                 }
 
                 ProcessStartInfo ProcessInfo = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName);
@@ -161,9 +163,8 @@ namespace wcommon
             }
             else
             {
-                // A single segment such as "C:" is treated as a root and returned without being
-                // checked.
-                if (folderPath.IndexOf("\\") <= 0)
+                // A drive such as "C:" is treated as a root and returned without being checked.
+                if (folderPath.IndexOf("\\") < 0 && folderPath.EndsWith(":"))
                 {
                     return folderPath;
 
@@ -197,17 +198,36 @@ namespace wcommon
 
         /// <summary>
         /// Kills every process with this name (without ".exe") except the caller. Kill is
-        /// immediate, so the target gets no chance to save.
+        /// immediate, so the target gets no chance to save. One that has exited meanwhile is
+        /// skipped; one that can't be killed is thrown about once the others are killed.
         /// </summary>
         public static void TerminateApp2(string processName)
         {
             Process thisprocess = Process.GetCurrentProcess();
+            Exception failure = null;
             foreach (Process process in Process.GetProcessesByName(processName))
             {
                 if (process.Id != thisprocess.Id)
                 {
-                    process.Kill();
+                    try
+                    {
+                        process.Kill();
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // It exited after the listing.
+                    }
+                    catch (Exception ex)
+                    {
+                        failure = ex;
+                    }
                 }
+                process.Dispose();
+            }
+            thisprocess.Dispose();
+            if (failure != null)
+            {
+                throw failure;
             }
         }
 
@@ -246,18 +266,20 @@ namespace wcommon
         public static void WriteEventLog(EventLogEntryType type, int myApplicatinEventId, string message)
         {
             string logName = TORVIBEX_EVENTLOG_LOGNAME;
-            EventLog myLog = new EventLog();
-            myLog.Source = TORVIBEX_EVENTLOG_SOURCE;
-            myLog.Log = logName;
-            string myEntry = message;
+            using (EventLog myLog = new EventLog())
+            {
+                myLog.Source = TORVIBEX_EVENTLOG_SOURCE;
+                myLog.Log = logName;
+                string myEntry = message;
 
-            EventLogEntryType myEventType = type;
-            // The category is always 1 and the raw data always the same 4 bytes. Only the type, id
-            // and message vary.
-            short myCategory = 1;
-            byte[] myRawData = new byte[4] { 1, 1, 1, 1 };
-            Console.WriteLine("Writing to EventLog.. ");
-            myLog.WriteEntry(myEntry, myEventType, myApplicatinEventId, myCategory, myRawData);
+                EventLogEntryType myEventType = type;
+                // The category is always 1 and the raw data always the same 4 bytes. Only the type, id
+                // and message vary.
+                short myCategory = 1;
+                byte[] myRawData = new byte[4] { 1, 1, 1, 1 };
+                Console.WriteLine("Writing to EventLog.. ");
+                myLog.WriteEntry(myEntry, myEventType, myApplicatinEventId, myCategory, myRawData);
+            }
         }
 
         // check if the settings are pointing at an empty or invalid file
@@ -291,18 +313,21 @@ namespace wcommon
                     var fi = new FileInfo(filename);
 
                     // build a filesystem watch,
-                    var watcher = new FileSystemWatcher(fi.Directory.FullName, fi.Name);
-                    // make sure the file doesn't exist..
-                    File.Delete(filename);
-
-                    // The watcher exists before the delete, so a deletion that completes later is
-                    // still seen. WaitForChanged then blocks with no timeout.
-                    wasFileDeleted = true;
-                    // if the file still exist..
-                    if (File.Exists(filename))
+                    using (var watcher = new FileSystemWatcher(fi.Directory.FullName, fi.Name))
                     {
-                        // wait for it to be deleted!
-                        watcher.WaitForChanged(WatcherChangeTypes.Deleted);
+                        // make sure the file doesn't exist..
+                        File.Delete(filename);
+
+                        // The watcher only listens while WaitForChanged runs, so a deletion that
+                        // completes just before it is missed; each wait is short and the file is
+                        // checked again.
+                        wasFileDeleted = true;
+                        // while the file still exist..
+                        while (File.Exists(filename))
+                        {
+                            // wait for it to be deleted!
+                            watcher.WaitForChanged(WatcherChangeTypes.Deleted, 100);
+                        }
                     }
                 }
             }

@@ -70,9 +70,11 @@ namespace wcommon
                 string aguments = "";
                 for (int i = 1; i < args.Length; i++)
                 {
-                    // Arguments are re-quoted one by one; an argument that itself contains a quote
+                    // Arguments are re-quoted one by one, with trailing backslashes doubled so that
+                    // they do not escape the closing quote; an argument that itself contains a quote
                     // is not escaped.
-                    aguments += "\"" + args[i] + "\" ";
+                    string backslashes = new string('\\', args[i].Length - args[i].TrimEnd('\\').Length);
+                    aguments += "\"" + args[i] + backslashes + "\" ";
                 }
 
                 ProcessStartInfo proc = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName)
@@ -157,9 +159,8 @@ namespace wcommon
                 }
             }else
             {
-                // A parent with no inner backslash, such as "C:", is a drive root and is returned
-                // as is.
-                if(parentFolder.IndexOf("\\") <= 0)
+                // A drive such as "C:" is a root and is returned as is.
+                if(parentFolder.IndexOf("\\") < 0 && parentFolder.EndsWith(":"))
                 {
                     return parentFolder;
                 }
@@ -188,19 +189,38 @@ namespace wcommon
 
         /// <summary>
         /// Kills every process with this name except the current one, so a program can stop its
-        /// other instances without ending itself.
+        /// other instances without ending itself. One that has exited meanwhile is skipped; one
+        /// that can't be killed is thrown about once the others are killed.
         /// </summary>
         public static void TerminateApp2(string processName)
         {
             Process current = Process.GetCurrentProcess();
             var prcsSameName = Process.GetProcessesByName(processName);
+            Exception failure = null;
 
             foreach (Process myProcess in prcsSameName)
             {
                 if (myProcess.Id != current.Id)
                 {
-                    myProcess.Kill();
+                    try
+                    {
+                        myProcess.Kill();
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // It exited after the listing.
+                    }
+                    catch (Exception ex)
+                    {
+                        failure = ex;
+                    }
                 }
+                myProcess.Dispose();
+            }
+            current.Dispose();
+            if (failure != null)
+            {
+                throw failure;
             }
         }
 
@@ -241,19 +261,21 @@ namespace wcommon
         public static void WriteEventLog(EventLogEntryType type, int myApplicatinEventId, string message)
         {
             string sLog = TORVIBEX_EVENTLOG_LOGNAME;
-            EventLog myLog = new EventLog();
-            myLog.Source = TORVIBEX_EVENTLOG_SOURCE;
-            myLog.Log = sLog;
+            using (EventLog myLog = new EventLog())
+            {
+                myLog.Source = TORVIBEX_EVENTLOG_SOURCE;
+                myLog.Log = sLog;
 
-            // Send an event of the given type to the log with a data array.
-            String sMessage = message;
-            EventLogEntryType iType = type;
-            // Category 1 and the four-byte data array are fixed for every entry.
-            Int16 nCategory = 1;
-            byte[] rawData = new byte[] { 1, 1, 1, 1 };
+                // Send an event of the given type to the log with a data array.
+                String sMessage = message;
+                EventLogEntryType iType = type;
+                // Category 1 and the four-byte data array are fixed for every entry.
+                Int16 nCategory = 1;
+                byte[] rawData = new byte[] { 1, 1, 1, 1 };
 
-            Console.WriteLine("Writing to EventLog.. ");
-            myLog.WriteEntry(sMessage, iType, myApplicatinEventId, nCategory, rawData);
+                Console.WriteLine("Writing to EventLog.. ");
+                myLog.WriteEntry(sMessage, iType, myApplicatinEventId, nCategory, rawData);
+            }
 
         }
 
@@ -288,18 +310,20 @@ namespace wcommon
                     var fileInfo = new FileInfo(filename);
 
                     // Setup a new file watcher to catch the settings file being deleted
-                    var fileSystemWatcher = new FileSystemWatcher(fileInfo.Directory.FullName, fileInfo.Name);
-
-                    // Delete the entire configuration file.
-                    File.Delete(filename);
-
-                    wasBroken = true;
-
-                    // Wait for the file to be deleted
-                    if (File.Exists(filename))
+                    using (var fileSystemWatcher = new FileSystemWatcher(fileInfo.Directory.FullName, fileInfo.Name))
                     {
-                        // Waits with no timeout until the delete event arrives.
-                        fileSystemWatcher.WaitForChanged(WatcherChangeTypes.Deleted);
+                        // Delete the entire configuration file.
+                        File.Delete(filename);
+
+                        wasBroken = true;
+
+                        // Wait for the file to be deleted
+                        while (File.Exists(filename))
+                        {
+                            // The watcher only listens while it waits, so a deletion that completes
+                            // just before is missed; each wait is short and the file is checked again.
+                            fileSystemWatcher.WaitForChanged(WatcherChangeTypes.Deleted, 100);
+                        }
                     }
                 }
             }
