@@ -72,10 +72,11 @@ namespace Tests
         }
 
         [Fact]
-        public void AFolderIdThatIsNotANumberPrintsTheExceptionChain()
+        public void AFolderIdThatIsNotANumberPrintsTheExceptionChainAndExitCodeOne()
         {
             var result = Programs.Run(Wshortcut, "desktop POS wlauncher.exe /opt/app");
 
+            Assert.Equal(1, result.ExitCode);
             Assert.Contains("Input string was not in a correct format." + Environment.NewLine + "mscorlib" + Environment.NewLine, result.Output);
             Assert.Contains("at wshortcut.Program.CreateShortcutForAllUsers", result.Output);
         }

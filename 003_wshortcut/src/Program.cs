@@ -21,14 +21,17 @@ namespace wshortcut
                 string arguments = "";
                 for (int i = 1; i < args.Length; i++)
                 {
-                    // Each argument is wrapped in quotes so spaces survive; embedded quotes are
-                    // not escaped.
-                    arguments += " \"" + args[i] + "\"";
+                    // Each argument is wrapped in quotes so spaces survive, with trailing
+                    // backslashes doubled so that they do not escape the closing quote; embedded
+                    // quotes are not escaped.
+                    string backslashes = new string('\\', args[i].Length - args[i].TrimEnd('\\').Length);
+                    arguments += " \"" + args[i] + backslashes + "\"";
                 }
 
                 // With UseShellExecute at its .NET Framework default of true, FileName may be a
                 // document or URL opened by its associated handler. The call returns without
-                // waiting, so the exit code never reflects the started program.
+                // waiting, so the exit code never reflects the started program; it is 1 only when
+                // the start fails.
                 Process.Start(new ProcessStartInfo
                 {
                     FileName = URL,
@@ -38,6 +41,7 @@ namespace wshortcut
             catch (Exception ex)
             {
                 PrintException(ex);
+                Environment.Exit(1);
             }
         }
 

@@ -30,12 +30,15 @@ namespace wshortcut
                 for (int i = 4; i < args.Length; i++)
                 {
                     // Each extra argument is wrapped in double quotes and preceded by a space, so
-                    // the result starts with a space; "a b" then "c" gives ` "a b" "c"`.
-                    launchArguments += " \"" + args[i] + "\"";
+                    // the result starts with a space; "a b" then "c" gives ` "a b" "c"`. Trailing
+                    // backslashes are doubled so that they do not escape the closing quote.
+                    string backslashes = new string('\\', args[i].Length - args[i].TrimEnd('\\').Length);
+                    launchArguments += " \"" + args[i] + backslashes + "\"";
                 }
                 CreateShortcutForAllUsers(folderId, linkName, folderPath, exeName, launchArguments, description);
             } catch (Exception ex) {
                 PrintException(ex);
+                Environment.Exit(1);
             }
         }
 
@@ -82,9 +85,11 @@ namespace wshortcut
         {
             // 260 matches MAX_PATH, the buffer size SHGetSpecialFolderPath expects.
             var sb = new System.Text.StringBuilder(260);
-            // The return value is ignored; on failure the buffer stays empty and the link lands in
-            // a relative path.
-            SHGetSpecialFolderPath(IntPtr.Zero, sb, folderId, false);
+            // A folder id that the shell can't resolve gives false and an empty buffer.
+            if (!SHGetSpecialFolderPath(IntPtr.Zero, sb, folderId, false))
+            {
+                throw new System.IO.DirectoryNotFoundException("No special folder has the id " + folderId);
+            }
             return sb.ToString();
         }
     }
