@@ -24,7 +24,7 @@ namespace Tests
             ComConfig got = ui.GetComConfig();
 
             Assert.Equal(new[] { "COM3", "COM7" }, ItemsOf(boxes[0]));
-            Assert.Equal(new[] { "1200", "5600", "9600", "115200", "19200" }, ItemsOf(boxes[1]));
+            Assert.Equal(new[] { "1200", "57600", "9600", "115200", "19200" }, ItemsOf(boxes[1]));
             Assert.Equal(("COM7", 19200, "Even", 7, "Two", "XOnXOff"),
                 (got.PortName, got.BaudRate, got.Parity, got.DataBits, got.StopBits, got.Handshake));
         }

@@ -81,6 +81,19 @@ namespace Tests
             Assert.False(modem.SendMessage("AT\r"));
         }
 
+        [Fact]
+        public void APortThatFailsUnderTheReadingLoopEndsTheListening()
+        {
+            var modem = new Modem(new SimpleLogger(() => false, new TextBox()), working => statuses.Add(working), call => { }, () => false);
+            var config = new ComConfig { PortName = port, BaudRate = 9600, Parity = "None", DataBits = 8, StopBits = "One", Handshake = "None" };
+
+            // Every read of a closed port throws, as of a modem that was unplugged.
+            modem.StartPort(false, config).Close();
+
+            Programs.WaitFor(() => statuses.Count == 2);
+            Assert.Equal(new[] { true, false }, statuses);
+        }
+
         public void Dispose()
         {
             modemLine.Kill();

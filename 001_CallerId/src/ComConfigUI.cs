@@ -143,7 +143,7 @@ namespace CallerId
 
 			// NOTE - The user isn't tied to any of these selections
 			baudrates.Add("1200");
-            baudrates.Add("5600");
+            baudrates.Add("57600");
 			baudrates.Add("9600");
 			baudrates.Add("115200");
 

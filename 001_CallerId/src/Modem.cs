@@ -71,6 +71,7 @@ namespace CallerId
             {
                 String message = String.Format("Failed to start. {0}", ex.Message);
                 simpleLogger.ReportError(guiMode, message);
+                _serialPort?.Close();
                 return null;
             }
         }
@@ -150,6 +151,12 @@ namespace CallerId
                 catch (Exception ex)
                 {
                     Console.WriteLine(String.Format("Failed to read from modem {0}", ex.Message));
+                    // The port is gone (the modem was unplugged): stop listening, unless a stop is
+                    // already under way; Start opens it again.
+                    if (_continue)
+                    {
+                        _ = ClosePort(false);
+                    }
                 }
             }
         }

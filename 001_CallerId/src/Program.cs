@@ -39,6 +39,7 @@ namespace CallerId
                             String.Format("http://localhost:{0}/shutdown", WsInterface.SVC_PORT)
                         );
                         var response = (HttpWebResponse)request.GetResponse();
+                        response.Close();
                     }
                     catch(Exception)
                     {
