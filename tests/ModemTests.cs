@@ -16,6 +16,7 @@ namespace Tests
     {
         private readonly string folder = Programs.NewFolder();
         private readonly string port;
+        private readonly ComConfig config;
         private readonly Process modemLine;
         private readonly List<(string Name, string Phone)> calls = new List<(string, string)>();
         private readonly List<bool> statuses = new List<bool>();
@@ -23,6 +24,7 @@ namespace Tests
         public ModemTests()
         {
             port = Path.Combine(folder, "COM3");
+            config = new ComConfig { PortName = port, BaudRate = 9600, Parity = "None", DataBits = 8, StopBits = "One", Handshake = "None" };
             modemLine = Script("modem", "\"" + port + "\"");
             Programs.WaitFor(() => File.Exists(port));
         }
@@ -55,7 +57,6 @@ namespace Tests
         {
             var modem = new Modem(new SimpleLogger(() => false, new TextBox()), working => statuses.Add(working),
                 call => { lock (calls) { calls.Add((call.Name, call.Phone)); } }, () => false);
-            var config = new ComConfig { PortName = port, BaudRate = 9600, Parity = "None", DataBits = 8, StopBits = "One", Handshake = "None" };
 
             Assert.NotNull(modem.StartPort(false, config));
             Programs.WaitFor(() => Received() == "AT\nAT+VCID=1\n");
@@ -85,7 +86,6 @@ namespace Tests
         public void APortThatFailsUnderTheReadingLoopEndsTheListening()
         {
             var modem = new Modem(new SimpleLogger(() => false, new TextBox()), working => statuses.Add(working), call => { }, () => false);
-            var config = new ComConfig { PortName = port, BaudRate = 9600, Parity = "None", DataBits = 8, StopBits = "One", Handshake = "None" };
 
             // Every read of a closed port throws, as of a modem that was unplugged.
             modem.StartPort(false, config).Close();
