@@ -1,6 +1,6 @@
 // Stand-in for the Windows Script Host object model (IWshRuntimeLibrary, a COM library) outside
-// Windows, with only what the 005 wshortcut uses. No Windows shell reads a .lnk here, so Save
-// writes the shortcut's fields to its path as plain "Name=value" lines.
+// Windows, with only what the wshortcut of wshortcut-link uses. No Windows shell reads a .lnk
+// here, so Save writes the shortcut's fields to its path as plain "Name=value" lines.
 using System.IO;
 
 namespace IWshRuntimeLibrary
