@@ -17,11 +17,11 @@ namespace CallerId
         public string StopBits;
         public string Handshake;
 
-        public List<string> avaiPorts;
+        public List<string> availPorts;
 
         public ComConfig()
         {
-            avaiPorts = new List<string>();
+            availPorts = new List<string>();
         }
 
         /// <summary>
@@ -43,11 +43,11 @@ namespace CallerId
 
             try
             {
-                settings.avaiPorts = PortDetector.GetModemPorts();
-                if (settings.avaiPorts.Count > 0)
+                settings.availPorts = PortDetector.GetModemPorts();
+                if (settings.availPorts.Count > 0)
                 {
                     var found = false;
-                    foreach (var availPortName in settings.avaiPorts)
+                    foreach (var availPortName in settings.availPorts)
                     {
                         if (availPortName.Equals(settings.PortName))
                         {
@@ -59,7 +59,7 @@ namespace CallerId
                     // though it was not found.
                     if (!found)
                     {
-                        foreach (var portname in settings.avaiPorts)
+                        foreach (var portname in settings.availPorts)
                         {
                             if(portname != null && portname.StartsWith("COM"))
                             {
@@ -110,10 +110,10 @@ namespace CallerId
             try
             {
                 // A detection failure leaves the SerialPort default name and an empty port list.
-                config.avaiPorts = PortDetector.GetModemPorts();
-                if (config.avaiPorts.Count > 0)
+                config.availPorts = PortDetector.GetModemPorts();
+                if (config.availPorts.Count > 0)
                 {
-                    foreach (var portname in config.avaiPorts)
+                    foreach (var portname in config.availPorts)
                     {
                         if (portname != null && portname.StartsWith("COM"))
                         {

@@ -46,7 +46,7 @@ namespace CallerId
         {
             cbPortNames.UIThread(() =>
             {
-                this.SetupPortNames(comConfig.avaiPorts, comConfig.PortName);
+                this.SetupPortNames(comConfig.availPorts, comConfig.PortName);
             });
             cbBaudRates.UIThread(() =>
             {

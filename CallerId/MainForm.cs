@@ -26,7 +26,7 @@ namespace CallerId
             {
                 GetCallersFunc = callerManager.GetRecentCallers,
                 WaitForCallFunc = callerManager.WaitForCall,
-                ShowdownServiceHandler = () => this.UIThread(Close)
+                ShutdownServiceHandler = () => this.UIThread(Close)
             };
             comConfigUI = new ComConfigUI(simpleLogger, cbPortName, cbBaudRate, cbParity, cbDataBits, cbStopBits, cbHandshake);
             modem = new Modem(simpleLogger, OnWorkingStatusChanged, callerManager.RegisterCaller, () => isClosing);

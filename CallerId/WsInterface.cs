@@ -18,7 +18,7 @@ namespace CallerId
 
         public Func<GetCallersRequest, GetCallersResponse> GetCallersFunc;
         public Func<CallInfo, CallInfo> WaitForCallFunc;
-        public Action ShowdownServiceHandler = () => { };
+        public Action ShutdownServiceHandler = () => { };
         object printLock = new Object();
 
         public WsInterface(SimpleLogger simpleLogger)
@@ -57,7 +57,7 @@ namespace CallerId
             }
             if (e.Request.HttpMethod.Equals("GET") && e.Request.Path.Equals("/shutdown"))
             {
-                ShowdownServiceHandler();
+                ShutdownServiceHandler();
             }
             using (var writer = new StreamWriter(e.Response.OutputStream))
             {

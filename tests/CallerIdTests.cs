@@ -32,7 +32,7 @@ namespace Tests
             {
                 GetCallersFunc = Callers.GetRecentCallers,
                 WaitForCallFunc = Callers.WaitForCall,
-                ShowdownServiceHandler = () => Shutdowns++
+                ShutdownServiceHandler = () => Shutdowns++
             };
             Callers.SetUp();
             Service.Setup();

@@ -18,7 +18,7 @@ namespace Tests
         public void SelectionsGiveTheSameSettingsBackWithASavedBaudRateAdded()
         {
             var saved = new ComConfig { PortName = "COM7", BaudRate = 19200, Parity = "Even", DataBits = 7, StopBits = "Two", Handshake = "XOnXOff" };
-            saved.avaiPorts.Add("COM3");
+            saved.availPorts.Add("COM3");
 
             ui.SetupSelections(saved);
             ComConfig got = ui.GetComConfig();

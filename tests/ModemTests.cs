@@ -137,7 +137,7 @@ namespace Tests
             Declare("Win32_POTSModem|MODEM0|USB\\MODEM\\1|Modem", "Win32_SerialPort|/dev/ttyACM0|USB\\MODEM\\1|Modem port");
             ComConfig noComPort = ComConfig.LoadCurrentSettings();
             Assert.Equal("COM9", noComPort.PortName);
-            Assert.Equal(new[] { "/dev/ttyACM0" }, noComPort.avaiPorts);
+            Assert.Equal(new[] { "/dev/ttyACM0" }, noComPort.availPorts);
         }
 
         public void Dispose()
