@@ -104,8 +104,8 @@ namespace wlauncher
                 File.Delete(browserInstallFilePath);
             }
 
-            string srouceFileUrl = WCommon.APP_REMOTEFOLDE_URL + "/" + WCommon.APP_BROWSERINSTALLFILE_NAME;
-            await Downloader.DownloadFile(srouceFileUrl, browserInstallFilePath, (progressValue) =>
+            string sourceFileUrl = WCommon.APP_REMOTEFOLDE_URL + "/" + WCommon.APP_BROWSERINSTALLFILE_NAME;
+            await Downloader.DownloadFile(sourceFileUrl, browserInstallFilePath, (progressValue) =>
             {
                 progressBar1.Value = progressValue;
             });

@@ -43,10 +43,10 @@ namespace wsetup
             progressBar1.Value = 100;
 
             //start wlauncher.exe
-            string apptParentFolderPath = wcommon.WCommon.GetParentFolder(wcommon.WCommon.GetAppFolder());
+            string appParentFolderPath = wcommon.WCommon.GetParentFolder(wcommon.WCommon.GetAppFolder());
             // The launcher lives in a sibling folder. For example, app folder C:\P\wsetup gives
             // C:\P\wlauncher\wlauncher.exe.
-            string launcherFilePath = apptParentFolderPath + Path.DirectorySeparatorChar
+            string launcherFilePath = appParentFolderPath + Path.DirectorySeparatorChar
                  + wcommon.WCommon.APP_LAUNCHERPROCESS_NAME + Path.DirectorySeparatorChar
                  + wcommon.WCommon.APP_LAUNCHERFILE_NAME + ".exe";
             StartLauncher(launcherFilePath);

@@ -62,15 +62,15 @@ namespace wshortcut
         {
             // The first argument must be a numeric CSIDL; int.Parse throws FormatException
             // otherwise.
-            string commonDesktopFullPath = System.IO.Path.Combine( GetSpecialFolder(int.Parse(folderId)), linkName + ".lnk" );
+            string linkFullPath = System.IO.Path.Combine( GetSpecialFolder(int.Parse(folderId)), linkName + ".lnk" );
             // Directory.Exists is used here because GetParentFolder splits only on backslashes.
-            string parentFolder = WCommon.GetParentFolder(commonDesktopFullPath);
+            string parentFolder = WCommon.GetParentFolder(linkFullPath);
             if(!System.IO.Directory.Exists(parentFolder))
             {
                 System.IO.Directory.CreateDirectory(parentFolder);
             }
             var shell = new WshShell();
-            var shortcut = (IWshShortcut)shell.CreateShortcut(commonDesktopFullPath);
+            var shortcut = (IWshShortcut)shell.CreateShortcut(linkFullPath);
             // TargetPath and IconLocation are built by simple concatenation, so folderPath must
             // not end with a separator to avoid a doubled one.
             shortcut.TargetPath = folderPath + System.IO.Path.DirectorySeparatorChar + exeName;

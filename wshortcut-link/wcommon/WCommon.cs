@@ -67,20 +67,20 @@ namespace wcommon
             if (!IsAdministrator())
             {
                 string[] args = System.Environment.GetCommandLineArgs();
-                string aguments = "";
+                string arguments = "";
                 for (int i = 1; i < args.Length; i++)
                 {
                     // Arguments are re-quoted one by one, with trailing backslashes doubled so that
                     // they do not escape the closing quote; an argument that itself contains a quote
                     // is not escaped.
                     string backslashes = new string('\\', args[i].Length - args[i].TrimEnd('\\').Length);
-                    aguments += "\"" + args[i] + backslashes + "\" ";
+                    arguments += "\"" + args[i] + backslashes + "\" ";
                 }
 
                 ProcessStartInfo proc = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName)
                 {
                     Verb = "runas",
-                    Arguments = aguments
+                    Arguments = arguments
                 };
                 try
                 {
