@@ -183,7 +183,7 @@ namespace CallerId
 				parities.Add(s);
 
 			if (selectedPortParity != null && parities.IndexOf(selectedPortParity) < 0)
-				parities.Add(selectedPortParity.ToString());
+				parities.Add(selectedPortParity);
 
 			cbParities.Items.Clear();
 			foreach (string p in parities)
@@ -216,7 +216,7 @@ namespace CallerId
 
             // Only the saved value is offered, but the box text is parsed, so non-numeric input
             // throws.
-            return int.Parse(selection); ;
+            return int.Parse(selection);
         }
 
         /// <summary>
@@ -237,7 +237,7 @@ namespace CallerId
                 selection = defaultPortStopBits;
             }
 
-            return selection; ;
+            return selection;
         }
 
         private void SetupPortStopBits(string selectedPortStopBits)
@@ -269,7 +269,7 @@ namespace CallerId
                 selection = defaultPortHandshake;
             }
 
-            return selection; ;
+            return selection;
         }
 
         private void SetupPortHandshakes(string selectedPortHandshake)

@@ -38,7 +38,7 @@ namespace CallerId
                         HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(
                             String.Format("http://localhost:{0}/shutdown", WsInterface.SVC_PORT)
                         );
-                        var response = (HttpWebResponse)request.GetResponse();
+                        var response = request.GetResponse();
                         response.Close();
                     }
                     catch(Exception)

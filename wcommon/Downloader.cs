@@ -150,7 +150,6 @@ namespace wcommon
                 (sender, e) =>
                 {
                     downloader.Dispose();
-                    object[] t = (object[])e.UserState;
                     if (e.Cancelled || e.Error != null)
                     {
                         if (File.Exists(tempFile))
@@ -167,7 +166,7 @@ namespace wcommon
                     {
                         if (errorReport != null)
                         {
-                            errorReport(e.Error.Message.ToString() + " while downloading " + sourceFileUrl);
+                            errorReport(e.Error.Message + " while downloading " + sourceFileUrl);
                         }
                         getFileCompleted(null);
                         return;

@@ -265,20 +265,17 @@ namespace wcommon
 
         public static void WriteEventLog(EventLogEntryType type, int myApplicatinEventId, string message)
         {
-            string logName = TORVIBEX_EVENTLOG_LOGNAME;
             using (EventLog myLog = new EventLog())
             {
                 myLog.Source = TORVIBEX_EVENTLOG_SOURCE;
-                myLog.Log = logName;
-                string myEntry = message;
+                myLog.Log = TORVIBEX_EVENTLOG_LOGNAME;
 
-                EventLogEntryType myEventType = type;
                 // The category is always 1 and the raw data always the same 4 bytes. Only the type, id
                 // and message vary.
                 short myCategory = 1;
                 byte[] myRawData = new byte[4] { 1, 1, 1, 1 };
                 Console.WriteLine("Writing to EventLog.. ");
-                myLog.WriteEntry(myEntry, myEventType, myApplicatinEventId, myCategory, myRawData);
+                myLog.WriteEntry(message, type, myApplicatinEventId, myCategory, myRawData);
             }
         }
 
@@ -291,8 +288,7 @@ namespace wcommon
             {
                 // Opening the per-user config throws ConfigurationErrorsException when the file is
                 // unreadable. The file name comes from that exception or from its inner one.
-                Configuration configuration = ConfigurationManager.OpenExeConfiguration
-                            (ConfigurationUserLevel.PerUserRoamingAndLocal);
+                ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal);
 
             }
             catch (ConfigurationErrorsException ex)

@@ -190,7 +190,7 @@ namespace wlauncher
             }
             catch (Exception ex)
             {
-                MessageBox.Show("Failed to start torvibex.com in Chrome browser. " + ex.Message.ToString(), "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show("Failed to start torvibex.com in Chrome browser. " + ex.Message, "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
 
             if (posProcess == null)

@@ -31,7 +31,7 @@ namespace wsetup
             {
                 // A failure here is only reported. The event-log and launcher steps below still
                 // run.
-                MessageBox.Show("Failed to terminate Torvibex Launcher process: " + ex.Message.ToString(), "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Stop);
+                MessageBox.Show("Failed to terminate Torvibex Launcher process: " + ex.Message, "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Stop);
             }
 
             // Deleting first and then creating re-registers the source under the Application log

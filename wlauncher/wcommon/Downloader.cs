@@ -123,7 +123,6 @@ namespace wcommon
             downloader.DownloadFileCompleted += new AsyncCompletedEventHandler((sender, e) =>
             {
                 downloader.Dispose();
-                object[] array = (object[])e.UserState;
 
                 if (e.Cancelled || e.Error != null)
                 {
@@ -145,7 +144,7 @@ namespace wcommon
                     // an error has occurred
                     if (errorReport != null)
                     {
-                        errorReport.Invoke(e.Error.Message.ToString() + " while downloading " + sourceFileUrl);
+                        errorReport.Invoke(e.Error.Message + " while downloading " + sourceFileUrl);
                     }
                     getFileCompleted.Invoke(null);
                     return;

@@ -44,8 +44,7 @@ namespace wcommon
             // Only backslashes are recognised; a path with none makes lastIndex -1 and Substring
             // throws.
             int lastIndex = folderPath.LastIndexOf('\\');
-            var result = folderPath.Substring(0, lastIndex);
-            return result;
+            return folderPath.Substring(0, lastIndex);
         }
 
         public static string GetAppFolder()
@@ -260,21 +259,18 @@ namespace wcommon
 
         public static void WriteEventLog(EventLogEntryType type, int myApplicatinEventId, string message)
         {
-            string sLog = TORVIBEX_EVENTLOG_LOGNAME;
             using (EventLog myLog = new EventLog())
             {
                 myLog.Source = TORVIBEX_EVENTLOG_SOURCE;
-                myLog.Log = sLog;
+                myLog.Log = TORVIBEX_EVENTLOG_LOGNAME;
 
                 // Send an event of the given type to the log with a data array.
-                String sMessage = message;
-                EventLogEntryType iType = type;
                 // Category 1 and the four-byte data array are fixed for every entry.
                 Int16 nCategory = 1;
                 byte[] rawData = new byte[] { 1, 1, 1, 1 };
 
                 Console.WriteLine("Writing to EventLog.. ");
-                myLog.WriteEntry(sMessage, iType, myApplicatinEventId, nCategory, rawData);
+                myLog.WriteEntry(message, type, myApplicatinEventId, nCategory, rawData);
             }
 
         }
@@ -290,7 +286,7 @@ namespace wcommon
 
             try
             {
-                var configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal);
+                ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal);
             }
             catch (ConfigurationErrorsException e)
             {
