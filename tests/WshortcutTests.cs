@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The wshortcut of wshortcut, which starts a program or URL.</summary>
+    /// <summary>The wshortcut in the wshortcut folder, which starts a program or URL.</summary>
     public class WshortcutTests
     {
         private static readonly string Wshortcut = Programs.Exe("wshortcut", "wshortcut");
@@ -37,7 +37,7 @@ namespace Tests
 
 namespace Tests
 {
-    /// <summary>The wshortcut of wshortcut-link, which creates a shortcut in a special folder.</summary>
+    /// <summary>The wshortcut in wshortcut-link, which creates a .lnk in a special folder.</summary>
     public class WshortcutLinkTests
     {
         private static readonly string Wshortcut = Programs.Exe("wshortcut-link", "wshortcut");

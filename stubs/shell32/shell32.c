@@ -3,7 +3,8 @@
  * the wshortcut of wshortcut-link (Mono loads it for DllImport("shell32.dll")). It writes the
  * folder for a CSIDL into path and returns true: the desktops (0x00, 0x10, 0x19) are
  * $HOME/Desktop, the programs menus (0x02, 0x17) $HOME/.local/share/applications, the startup
- * folders (0x07, 0x18) $HOME/.config/autostart. Any other id leaves path empty and returns false, as the real call does.
+ * folders (0x07, 0x18) $HOME/.config/autostart. Any other id leaves path empty and returns false,
+ * as the real call does.
  *   gcc -shared -fPIC -o libshell32.so shell32.c
  */
 #include <stdio.h>
